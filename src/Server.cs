@@ -26,10 +26,10 @@ namespace ConsoleServer
 
                 Print("Connection accepted.");
 
-                while (true)
+                while (connection.Connected)
                 {
-                    // Any error thrown here is printed and the loop
-                    // goes on with the next message.
+                    // Any error thrown here is printed; the loop goes on with the
+                    // next message while the client is still connected.
                     try
                     {
                         var stream = connection.GetStream();

@@ -1,6 +1,8 @@
 using System.Diagnostics;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
 using Xunit;
 
 namespace ConsoleServer.Tests
@@ -56,6 +58,23 @@ namespace ConsoleServer.Tests
             Assert.Contains("Connection accepted.", output);
             Assert.Contains("Client sent: a b c", output);
             Assert.Contains("Result: a/ b/ c", output);
+        }
+
+        [Fact]
+        public void EndsAfterPrintingOnceWhenClientResetsTheConnection()
+        {
+            // Once the reply has come, Close(0) resets the connection instead of closing it.
+            string output = RunSession(client =>
+            {
+                client.GetStream().Write(Encoding.ASCII.GetBytes("a b c"));
+                while (client.Available == 0)
+                {
+                    Thread.Sleep(10);
+                }
+                client.Client.Close(0);
+            });
+
+            Assert.Single(Regex.Matches(output, "IOException"));
         }
     }
 }
