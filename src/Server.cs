@@ -1,5 +1,3 @@
-using Microsoft.VisualBasic;
-
 namespace ConsoleServer
 {
     internal static class Server
