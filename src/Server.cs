@@ -32,8 +32,8 @@ namespace ConsoleServer
                     {
                         var stream = connection.GetStream();
 
-                        var outgoingData = new byte[checked(connection.ReceiveBufferSize + 1)];
-                        int bytesRead = stream.Read(outgoingData, 0, connection.ReceiveBufferSize);
+                        var incomingData = new byte[checked(connection.ReceiveBufferSize + 1)];
+                        int bytesRead = stream.Read(incomingData, 0, connection.ReceiveBufferSize);
                         // Zero bytes means the client closed its side, so the loop ends and Main
                         // returns.
                         if (bytesRead == 0)
@@ -42,7 +42,7 @@ namespace ConsoleServer
                         }
                         // Only the bytes actually read are decoded, so leftover buffer contents
                         // never reach the text.
-                        var dataFromClient = System.Text.Encoding.ASCII.GetString(outgoingData, 0, bytesRead);
+                        var dataFromClient = System.Text.Encoding.ASCII.GetString(incomingData, 0, bytesRead);
 
                         Print("Client sent: " + dataFromClient);
 
@@ -50,9 +50,9 @@ namespace ConsoleServer
                         // c" (7 chars) and the reply grows by one byte per space.
                         string processedData = dataFromClient.Replace(" ", "/ ");
 
-                        byte[] incomingData = System.Text.Encoding.ASCII.GetBytes(processedData);
+                        byte[] outgoingData = System.Text.Encoding.ASCII.GetBytes(processedData);
 
-                        stream.Write(incomingData, 0, incomingData.Length);
+                        stream.Write(outgoingData, 0, outgoingData.Length);
 
                         Print("Result: " + processedData);
 
